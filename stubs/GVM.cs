@@ -136,7 +136,7 @@ namespace GVM {
 						case "and": r = a != 0 && b != 0 ? 1 : 0; break;
 						case "or": r = a != 0 || b != 0 ? 1 : 0; break;
 					}
-					Push(ins.Op.Length == 3 ? t : 'i', r); // Comparisons (two letters) push an int
+					Push(ins.Op.Length == 3 ? t : 'i', r); // add, sub, mul, div and mod keep the type; the rest push an int
 					break;
 			}
 		}
