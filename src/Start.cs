@@ -144,7 +144,7 @@ namespace TextVM {
 		public byte ReadByte() {
 			if (lastLine == null) {
 				Console.Write("\r\n[inb] Escriba una cadena de caracteres: ");
-				lastLine = Console.ReadLine();
+				lastLine = Console.ReadLine() ?? "";
 			}
 			byte res = 0;
 			if (lastLine.Length == 0) { // No more characters, simulate the ENTER with LF.
@@ -169,7 +169,7 @@ namespace TextVM {
 			while (again) {
 				Console.Write("\r\n[inf] Escriba un real: ");
 				try {
-					res = float.Parse(NewLine().Replace('.', ','));
+					res = float.Parse(NewLine().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
 					again = false;
 				}
 				catch (System.FormatException) { Console.WriteLine("Formato no válido para un real. Vuelva a intentarlo."); }
