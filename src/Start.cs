@@ -5,7 +5,6 @@ using GVM.Instructions;
 using GVM.StateModule;
 using System.IO;
 using System.Text;
-using GVM;
 
 namespace TextVM {
 
@@ -28,7 +27,7 @@ namespace TextVM {
 			VirtualMachine vm = null;
 			try {
 				StreamReader reader = new StreamReader(fileName, Encoding.Default);
-				vm = Start.CreateVM(reader);
+				vm = CreateVM(reader);
 				reader.Close();
 			}
 			catch (Exception exception) {
@@ -36,7 +35,7 @@ namespace TextVM {
 			}
 			if (vm == null)
 				return;
-			Start.Run(vm);
+			Run(vm);
 		}
 
 		private static void Run(VirtualMachine vm) {
@@ -59,7 +58,7 @@ namespace TextVM {
 			MessagesHandler warningMH = new ConsoleMsgHandler("Warning");
 			Program program;
 
-			GVM.Compiler.Analyzer analyzer = new GVM.Compiler.Analyzer(errorHandler, warningMH);
+			Analyzer analyzer = new Analyzer(errorHandler, warningMH);
 			if (!analyzer.Analize(reader, out program)) {
 				Console.WriteLine("Interpretación no iniciada debido a los errores de compilación.\n");
 				return null;
@@ -72,7 +71,7 @@ namespace TextVM {
 		}
 	}
 
-	class ConsoleMsgHandler : GVM.Compiler.MessagesHandler {
+	class ConsoleMsgHandler : MessagesHandler {
 		int count;               // Contador de mensajes
 		string prefix;           // Prefijo introducido por cada mensaje ("Error" o "Warning").
 
@@ -131,8 +130,8 @@ namespace TextVM {
 					res = Int16.Parse(NewLine());
 					again = false;
 				}
-				catch (System.FormatException) { Console.WriteLine("Formato no válido para un entero. Vuelva a intentarlo."); }
-				catch (System.OverflowException) { Console.WriteLine("Valor demasiado grande para un entero. Vuelva a intentarlo."); }
+				catch (FormatException) { Console.WriteLine("Formato no válido para un entero. Vuelva a intentarlo."); }
+				catch (OverflowException) { Console.WriteLine("Valor demasiado grande para un entero. Vuelva a intentarlo."); }
 			}
 			return res;
 		}
@@ -172,8 +171,8 @@ namespace TextVM {
 					res = float.Parse(NewLine().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
 					again = false;
 				}
-				catch (System.FormatException) { Console.WriteLine("Formato no válido para un real. Vuelva a intentarlo."); }
-				catch (System.OverflowException) { Console.WriteLine("Valor demasiado grande para un real. Vuelva a intentarlo."); }
+				catch (FormatException) { Console.WriteLine("Formato no válido para un real. Vuelva a intentarlo."); }
+				catch (OverflowException) { Console.WriteLine("Valor demasiado grande para un real. Vuelva a intentarlo."); }
 			}
 			return res;
 		}
