@@ -66,8 +66,7 @@ namespace TextVM {
 			int memSize = program.SymbolicInfo.MemorySize; // Program module that tells with how many memory cells ne program must be run.
 			if (memSize == 0) // Used for VM's that not support this module (indicated by default value 0). Uses a default value.
 				memSize = 1024;
-			VirtualMachine machine = new VirtualMachine(program, memSize, new ConsoleESManager());
-			return machine;
+			return new VirtualMachine(program, memSize, new ConsoleESManager());
 		}
 	}
 
