@@ -55,15 +55,15 @@ namespace TextVM {
 
 		private static VirtualMachine CreateVM(TextReader reader) {
 			MessagesHandler errorHandler = new ConsoleMsgHandler("Error");
-			MessagesHandler warningMH = new ConsoleMsgHandler("Warning");
+			MessagesHandler warningHandler = new ConsoleMsgHandler("Warning");
 			Program program;
 
-			Analyzer analyzer = new Analyzer(errorHandler, warningMH);
+			Analyzer analyzer = new Analyzer(errorHandler, warningHandler);
 			if (!analyzer.Analize(reader, out program)) {
 				Console.WriteLine("Interpretación no iniciada debido a los errores de compilación.\n");
 				return null;
 			}
-			int memSize = program.SymbolicInfo.MemorySize; // Program module that tells with how many memory cells ne program must be run.
+			int memSize = program.SymbolicInfo.MemorySize; // Program module that tells with how many memory cells the program must be run.
 			if (memSize == 0) // Used for VM's that not support this module (indicated by default value 0). Uses a default value.
 				memSize = 1024;
 			return new VirtualMachine(program, memSize, new ConsoleESManager());
