@@ -3,6 +3,7 @@ using GVM;
 using GVM.Compiler;
 using GVM.Instructions;
 using GVM.StateModule;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -167,7 +168,7 @@ namespace TextVM {
 			while (again) {
 				Console.Write("\r\n[inf] Escriba un real: ");
 				try {
-					res = float.Parse(NewLine().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
+					res = float.Parse(NewLine().Replace(',', '.'), CultureInfo.InvariantCulture);
 					again = false;
 				}
 				catch (FormatException) { Console.WriteLine("Formato no válido para un real. Vuelva a intentarlo."); }
